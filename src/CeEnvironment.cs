@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
 using System.Text;
-using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Benning;
 using Benning.Bluetooth;

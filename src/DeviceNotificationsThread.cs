@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Threading;
-using Telveren;
+using Benning;
 
 namespace Briberen
 {

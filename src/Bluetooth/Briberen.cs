@@ -14,7 +14,6 @@ using Benning.Windows;
 
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
-using InTheHand.Net.Ports;
 using InTheHand.Net.Sockets;
 
 using Microsoft.Win32;

@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Briberen.Tests
+{
+    /// <summary>
+    /// The stand-in device folder, "device" in the tests' working folder, emptied for each test.
+    /// </summary>
+    public static class Device
+    {
+        public static readonly string Folder = Path.Combine(Directory.GetCurrentDirectory(), "device");
+
+        public static void Reset()
+        {
+            if (Directory.Exists(Folder))
+            {
+                Directory.Delete(Folder, true);
+            }
+            Directory.CreateDirectory(Folder);
+        }
+
+        public static void Write(string file, params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(Folder, file), lines);
+        }
+
+        public static string Read(string file)
+        {
+            return File.ReadAllText(Path.Combine(Folder, file));
+        }
+
+        /// <summary>
+        /// What the action logs on standard error.
+        /// </summary>
+        public static string Log(Action action)
+        {
+            TextWriter error = Console.Error;
+            StringWriter log = new StringWriter();
+            Console.SetError(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            return log.ToString();
+        }
+    }
+}
