@@ -438,9 +438,10 @@ namespace Briberen
 
         public override void InvokeEnterKey()
         {
-            // Sends only the key-down event with KEYEVENTF_KEYUP not set; no separate key-up is
-            // sent here.
+            // Sends a key-down then a key-up so the Enter press is complete and no key is left
+            // held down.
             keybd_event(VK_RETURN, 0, 0, 0);
+            keybd_event(VK_RETURN, 0, KEYEVENTF_KEYUP, 0);
         }
 
         /// <summary>

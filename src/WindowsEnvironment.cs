@@ -20,6 +20,9 @@ namespace Briberen
         [DllImport("kernel32.dll")]
         private static extern UInt32 SetSystemTime(ref SYSTEMTIME lpSystemTime);
 
+        [DllImport("kernel32.dll")]
+        private static extern void GetLocalTime(ref SYSTEMTIME lpSystemTime);
+
 
         [DllImport("Kernel32", EntryPoint = "CloseHandle", SetLastError = true)]
         public static extern int CloseHandleWin(IntPtr hObject);
@@ -92,9 +95,9 @@ namespace Briberen
         public override DateTime GetSysDateTime()
         {
             SYSTEMTIME lpSystemTime = new SYSTEMTIME();
-            GetSystemTime(ref lpSystemTime);
-            // Returns UTC with kind Unspecified and drops milliseconds, so it is not the exact
-            // counterpart of the local time passed to SetSysDateTime.
+            GetLocalTime(ref lpSystemTime);
+            // Reads local time, to match the local value given to SetSysDateTime; milliseconds
+            // are dropped.
             return new DateTime(lpSystemTime.wYear, lpSystemTime.wMonth, lpSystemTime.wDay, lpSystemTime.wHour, lpSystemTime.wMinute, lpSystemTime.wSecond);
         }
         //Abstract Function

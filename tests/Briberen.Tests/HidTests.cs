@@ -43,5 +43,26 @@ namespace Briberen.Tests
             Assert.Null(Registry.LocalMachine.OpenSubKey(Keys + @"Device\HID\00a0960c00a1"));
             Assert.All(pairingKeys, k => Assert.Null(Registry.LocalMachine.OpenSubKey(k)));
         }
+
+        [Fact]
+        public void ConnectLoadsTheHidDriver()
+        {
+            HIDSocket keyboard = FindKeyboard("00A0960C00A2");
+            keyboard.Remember();
+
+            keyboard.Connect();
+
+            Assert.True(keyboard.IsActive);
+            Assert.EndsWith(" - Bereit", keyboard.ToString());
+            string status = Keys + @"Device\00a0960c00a2\Services\00001124-0000-1000-8000-00805f9b34fb\Status";
+            Assert.NotNull(Registry.LocalMachine.OpenSubKey(status));
+
+            Registry.LocalMachine.CreateSubKey(status).SetValue("connected", 1);
+            Assert.EndsWith(" - Verbunden", keyboard.ToString());
+
+            keyboard.Close();
+            Assert.EndsWith(" - Deaktiviert", keyboard.ToString());
+            keyboard.Forget();
+        }
     }
 }
