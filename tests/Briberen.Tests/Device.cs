@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,6 +32,17 @@ namespace Briberen.Tests
         public static string Read(string file)
         {
             return File.ReadAllText(Path.Combine(Folder, file));
+        }
+
+        /// <summary>
+        /// A listener on a free port of this machine, playing a remote device.
+        /// </summary>
+        public static TcpListener Listen(out int port)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            return listener;
         }
 
         /// <summary>
