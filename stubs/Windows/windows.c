@@ -269,8 +269,9 @@ uint32_t SetSystemTime(const SYSTEMTIME *st)
 int32_t SetSystemPowerState(const char *state, int32_t flags, int32_t options)
 {
     char text[MAX_NAME];
-    snprintf(text, sizeof text, "%s", state ? state : "");
-    if (!state)
+    if (state)
+        snprintf(text, sizeof text, "%s", state);
+    else
         snprintf(text, sizeof text, "0x%X", (unsigned)flags);
     device_write("power", "w", text);
     return 0;

@@ -24,9 +24,14 @@ namespace Briberen.Tests
             Directory.CreateDirectory(Folder);
         }
 
+        /// <summary>
+        /// Replaces the file at once, so a stand-in reading it never sees it half written.
+        /// </summary>
         public static void Write(string file, params string[] lines)
         {
-            File.WriteAllLines(Path.Combine(Folder, file), lines);
+            string path = Path.Combine(Folder, file);
+            File.WriteAllLines(path + ".new", lines);
+            File.Move(path + ".new", path, true);
         }
 
         public static string Read(string file)
