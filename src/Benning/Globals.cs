@@ -29,7 +29,7 @@ namespace Benning
         /// <summary>
         /// The settings file, kept in the working folder so the settings outlive the process.
         /// </summary>
-        public static string SettingsFile
+        private static string SettingsFile
         {
             get { return Path.Combine(Directory.GetCurrentDirectory(), "Settings.txt"); }
         }
