@@ -309,8 +309,8 @@ namespace Briberen.Bluetooth
 							SetInternalConfiguration(24);
 							Thread.Sleep(100);
 							internalConfiguration = GetInternalConfiguration();
-							Debug.WriteLine("Neue Interne Konfiguration: " + internalConfiguration[0] + " " + internalConfiguration[1] + " " + internalConfiguration[2]);
-							internalValue = internalConfiguration[0];
+							Debug.WriteLine("Neue Interne Konfiguration: " + internalConfiguration?[0] + " " + internalConfiguration?[1] + " " + internalConfiguration?[2]);
+							internalValue = internalConfiguration?[0];
 							if (internalValue.GetValueOrDefault() == 24 && internalValue.HasValue)
 							{
 								Thread.Sleep(100);
@@ -355,6 +355,10 @@ namespace Briberen.Bluetooth
 		private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
 		{
 			SerialPort serialPort = SerialPort;
+			if (serialPort == null)
+			{
+				return;
+			}
 			byte[] array = new byte[serialPort.BytesToRead];
 			serialPort.Read(array, 0, array.Length);
 			Buffer.Add(array);
@@ -561,7 +565,9 @@ namespace Briberen.Bluetooth
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
-					Write("\u001bX" + Convert.ToChar(9) + Convert.ToChar(intConfig));
+					WaitForSendSlot();
+					byte[] command = { 27, 88, 9, (byte)intConfig };
+					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
 						buffer = Buffer.Last();
@@ -614,7 +620,9 @@ namespace Briberen.Bluetooth
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
-					Write("\u001bX" + Convert.ToChar(23) + Convert.ToChar(aux));
+					WaitForSendSlot();
+					byte[] command = { 27, 88, 23, aux };
+					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
 						buffer = Buffer.Last();
@@ -687,12 +695,14 @@ namespace Briberen.Bluetooth
 					};
 					SerialPort.DataReceived += action.Invoke;
 					int num = 0;
-					while (period > 256)
+					while (period >= 256)
 					{
 						period -= 256;
 						num++;
 					}
-					Write("\u001bX" + Convert.ToChar(11) + Convert.ToChar(period) + Convert.ToChar(num));
+					WaitForSendSlot();
+					byte[] command = { 27, 88, 11, (byte)period, (byte)num };
+					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
 						buffer = Buffer.Last();
@@ -827,7 +837,7 @@ namespace Briberen.Bluetooth
 
 		/// <summary>
 		/// The two-byte fields are little-endian. For example, [44,1] gives 300. When only one byte
-		/// arrives, that byte is taken alone.
+		/// arrives, that byte is taken alone; when none does, the field is null.
 		/// </summary>
 		public int?[] GetLabelConfig()
 		{
@@ -835,14 +845,14 @@ namespace Briberen.Bluetooth
 			array = new int?[5];
 			byte[] array2 = new byte[0];
 			array2 = GetConfig(71, 1);
-			array[0] = (int)Convert.ToInt16(array2[0]);
+			array[0] = (array2.Length > 0) ? (int?)Convert.ToInt16(array2[0]) : null;
 			Thread.Sleep(10);
 			array2 = GetConfig(72, 2);
 			if (array2.Length == 2)
 			{
 				array[1] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
 			}
-			else
+			else if (array2.Length > 0)
 			{
 				array[1] = Convert.ToInt16(array2[0]);
 			}
@@ -851,7 +861,7 @@ namespace Briberen.Bluetooth
 			{
 				array[2] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
 			}
-			else
+			else if (array2.Length > 0)
 			{
 				array[2] = Convert.ToInt16(array2[0]);
 			}
@@ -860,12 +870,12 @@ namespace Briberen.Bluetooth
 			{
 				array[3] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
 			}
-			else
+			else if (array2.Length > 0)
 			{
 				array[3] = Convert.ToInt16(array2[0]);
 			}
 			array2 = GetConfig(75, 1);
-			array[4] = Convert.ToInt16(array2[0]);
+			array[4] = (array2.Length > 0) ? (int?)Convert.ToInt16(array2[0]) : null;
 			return array;
 		}
 
@@ -906,7 +916,9 @@ namespace Briberen.Bluetooth
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
-					Write("\u001bX" + Convert.ToChar(76) + array[0] + array[1] + array[2] + array[3] + array[4] + array[5] + array[6] + array[7]);
+					WaitForSendSlot();
+					byte[] command = new byte[] { 27, 88, 76 }.Concat(array.Select(c => (byte)c)).ToArray();
+					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
 						buffer = Buffer.Last();
@@ -1043,7 +1055,10 @@ namespace Briberen.Bluetooth
 		{
 			try
 			{
-				SetPosition(0);
+				if (position > 0)
+				{
+					PrintNewLine();
+				}
 				lock (this)
 				{
 					byte[] buffer = new byte[0];
@@ -1106,7 +1121,7 @@ namespace Briberen.Bluetooth
 				WriteText(text);
 				if (underline.HasValue && underline.Value)
 				{
-					Underlined = true;
+					Underlined = false;
 				}
 				if (pos2.HasValue)
 				{
@@ -1116,7 +1131,7 @@ namespace Briberen.Bluetooth
 				{
 					if (underline.HasValue && underline.Value)
 					{
-						Underlined = false;
+						Underlined = true;
 					}
 					WriteText(secondText);
 					if (underline.HasValue && underline.Value)

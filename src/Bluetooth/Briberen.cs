@@ -193,7 +193,8 @@ namespace Briberen.Bluetooth
     {
       try
       {
-        BTHID.Remove();
+        // A device the system has not remembered has no entry, but its pairing keys may remain.
+        BTHID?.Remove();
         var combinedAddressLowerCase = Address.ToString().ToLower();
         RegistryKey key;
         try
@@ -545,9 +546,12 @@ namespace Briberen.Bluetooth
     /// </summary>
     private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
-
-      byte[] buffer = new byte[SerialPort.BytesToRead];
-      SerialPort.Read(buffer, 0, buffer.Length);
+      // Close may have released the port meanwhile; then there is nothing left to read.
+      var serialPort = SerialPort;
+      if (serialPort == null)
+        return;
+      byte[] buffer = new byte[serialPort.BytesToRead];
+      serialPort.Read(buffer, 0, buffer.Length);
       Buffer.Add(buffer);
       foreach (var rec in buffer)
       {

@@ -43,10 +43,11 @@ namespace Briberen.Tests
                 Assert.Equal(new[] { 0, 24, 600 }, new[] { device.Flash.Aux, device.Flash.Internal[0], device.Flash.Sleep });
                 Assert.Equal("ASL0815", printer.GetSerial());
                 Assert.Equal(3.12f, printer.GetFWVersion().Value, 3);
-                printer.SetLabelConfig(2, 300, 500, 20, 4);
-                Assert.Equal(new int?[] { 2, 300, 500, 20, 4 }, printer.GetLabelConfig());
+                printer.SetLabelConfig(2, 300, 452, 20, 4);
+                Assert.Equal(new int?[] { 2, 300, 452, 20, 4 }, printer.GetLabelConfig());
 
                 printer.WriteLine("Messung", 20, "Nr. 1", true);
+                printer.WriteLine("Kopf", null, null, true);
                 printer.SideAlign("Summe", "12,50");
                 printer.SideAlign("Messgerät Prüfprotokoll Anlage 7", "12,50");
                 printer.WriteBarcode("12345678");
@@ -55,7 +56,8 @@ namespace Briberen.Tests
 
                 Assert.Equal(new[]
                 {
-                    "_Messung" + new string(' ', 13) + "_Nr. 1",
+                    "_Messung_" + new string(' ', 13) + "_Nr. 1_",
+                    "_Kopf_",
                     "Summe" + new string(' ', 22) + "12,50",
                     "Messgerät Prüfprotokoll Anlage 7",
                     new string(' ', 27) + "12,50",

@@ -42,6 +42,14 @@ namespace Briberen.Tests
             Assert.False(keyboard.IsKnown);
             Assert.Null(Registry.LocalMachine.OpenSubKey(Keys + @"Device\HID\00a0960c00a1"));
             Assert.All(pairingKeys, k => Assert.Null(Registry.LocalMachine.OpenSubKey(k)));
+
+            // Keys left by pairing a device that was never remembered go too.
+            foreach (string pairingKey in pairingKeys)
+            {
+                Registry.LocalMachine.CreateSubKey(pairingKey).SetValue("paired", 1);
+            }
+            keyboard.Forget();
+            Assert.All(pairingKeys, k => Assert.Null(Registry.LocalMachine.OpenSubKey(k)));
         }
 
         [Fact]
