@@ -29,8 +29,8 @@ namespace Briberen.Example
             DeviceNotificationsThread.MemStick1StateChanged += state => Report("DSK1:", state);
             DeviceNotificationsThread.MemStick2StateChanged += state => Report("DSK2:", state);
             DeviceNotificationsThread.MemStick3StateChanged += state => Report("DSK3:", state);
-            DeviceNotificationsThread.KeyBoardStatechanged += state => Report("HID1:", state);
-            DeviceNotificationsThread.MouseStateChanged += state => Report("KBD1:", state);
+            DeviceNotificationsThread.KeyBoardStatechanged += state => Report("KBD1:", state);
+            DeviceNotificationsThread.MouseStateChanged += state => Report("HID1:", state);
             DeviceNotificationsThread.USBStickFullRead += (sender, e) => Console.WriteLine("USB stick read");
             DeviceNotificationsThread.SDCardFullRead += (sender, e) => Console.WriteLine("SD card read");
             DeviceNotificationsThread.StartThread();

@@ -72,10 +72,13 @@ namespace Briberen
         private static extern IntPtr LoadLibrary(string lpFileName);
 
         [DllImport("coredll", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern long LoadKeyboardLayout(string pwszKLID, uint Flags);
+        private static extern IntPtr LoadKeyboardLayout(string pwszKLID, uint Flags);
 
         [DllImport("coredll.dll", SetLastError = true)]
         private static extern IntPtr GetDC(IntPtr hwnd);
+
+        [DllImport("coredll.dll", SetLastError = true)]
+        private static extern int ReleaseDC(IntPtr hwnd, IntPtr hdc);
 
         [DllImport("coredll.dll", SetLastError = true)]
         private static extern int ExtEscape(IntPtr hdc, int nEscape, int cbInput, byte[] plszInData, int cbOutput, IntPtr lpszOutData);
@@ -146,7 +149,7 @@ namespace Briberen
 
         public override long LoadKeyboard(string pwszKLID, uint flags)
         {
-            return LoadKeyboardLayout(pwszKLID, flags);
+            return LoadKeyboardLayout(pwszKLID, flags).ToInt64();
         }
 
         /// <summary>
@@ -254,6 +257,7 @@ namespace Briberen
                 // GetDC with a zero handle targets the whole screen; the return value of ExtEscape
                 // is not checked.
                 ExtEscape(hdc, CONTRASTCOMMAND, lpInput.Length, lpInput, 0, IntPtr.Zero);
+                ReleaseDC(IntPtr.Zero, hdc);
             }
         }
 
@@ -264,7 +268,11 @@ namespace Briberen
             // Discovering with names is associated with code freezes in the app.
             //  Executing service record stuff on some device against a device that doesnt
             //  exist nor responds causes code to permenantly block !!
-            List<BluetoothDeviceInfo> devices = new BluetoothClient().DiscoverDevices().ToList();
+            List<BluetoothDeviceInfo> devices;
+            using (BluetoothClient client = new BluetoothClient())
+            {
+                devices = client.DiscoverDevices().ToList();
+            }
 
             foreach (BluetoothDeviceInfo d in devices)
             {
@@ -287,7 +295,7 @@ namespace Briberen
                     try
                     {
                         // This throws if the device has no HID record (rgRec[0] on an empty
-                        // array); the catch then logs it and the device is left out of the list.
+                        // array); the catch then logs it and the device is listed without one.
                         ServiceRecord[] rgRec = d.GetServiceRecords(BluetoothService.HumanInterfaceDevice);
                         byte[] recBytes = rgRec[0].SourceBytes;
 
@@ -298,23 +306,20 @@ namespace Briberen
                         btSocket.Record[0] = recBytes[0];                   // (HasServiceClassIDList) Hid UUID is supported
                         btSocket.Record[1] = recBytes[1];                   // recBytes does not have number of bytes embedded, record[] will have.
                         // Convert.ToByte throws OverflowException when recBytes[2] + 3 exceeds
-                        // 255, which also ends in the catch with the device left out.
+                        // 255, which also ends in the catch with the device listed without one.
                         btSocket.Record[2] = Convert.ToByte(Convert.ToInt32(recBytes[2]) + 3);  // embed number of bytes, pad 3    
                         Buffer.BlockCopy(recBytes, 0, btSocket.Record, 3, recBytes.Length);
-
-                        // Added only after the whole record has been copied, so every HIDSocket in
-                        // the list has Record set.
-                        lst.Add(btSocket);
 
                         Debug.WriteLine("Got Record");
 
                     } catch (Exception e) {
                         // HID Socket will be lacking the Record member
                         // poll this and use default descriptor if no value
-                        
+                        btSocket.Record = null;
                         Globals.Logger.LogException(e);
                          Debug.WriteLine("Exception on get Record");
                     }
+                    lst.Add(btSocket);
                     
                 }
                 else
@@ -340,7 +345,7 @@ namespace Briberen
             }
 
             // Can be empty when discovery finds nothing; HID devices whose record could not be
-            // read are not included.
+            // read are included with a null Record.
             return lst;
         }
 

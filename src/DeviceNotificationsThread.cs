@@ -200,10 +200,14 @@ namespace Briberen
                     StopDeviceNotifications( m_iptrRequestDeviceNotificationsHandle );
                     CloseMsgQueue( m_iptrDeviceNotificationsMessageQueue );
 
+                    // Cleared first, so a later call finds nothing to stop and closes no handle twice.
+                    Thread thread = m_thDeviceNotificationsThread;
+                    m_thDeviceNotificationsThread = null;
+
                     // Abort stops the worker even if it is still inside the wait or a Sleep. Join
                     // then waits at most five seconds.
-                    m_thDeviceNotificationsThread.Abort();
-                    m_thDeviceNotificationsThread.Join( 5000 );
+                    thread.Abort();
+                    thread.Join( 5000 );
                 }
             }
             catch (Exception ex)
@@ -363,13 +367,13 @@ namespace Briberen
                                 SDCardStateChanged( Buffer[20] != 0 ? true : false );
                             }
                             break;
-                        case "HID1:":
+                        case "KBD1:":
                             if (KeyBoardStatechanged != null)
                             {
                                 KeyBoardStatechanged( Buffer[20] != 0 ? true : false );
                             }
                             break;
-                        case "KBD1:":
+                        case "HID1:":
                             if (MouseStateChanged != null)
                             {
                                 MouseStateChanged( Buffer[20] != 0 ? true : false );

@@ -229,8 +229,9 @@ namespace Briberen
                 128,											// file attributes
                 IntPtr.Zero										// handle to file with attributes to copy
                 );
-            // set file pointer to the approriate port
-            Globals.SystemEnvironment.IOSetFilePointer(m_iptrDigitalIOFileHandle, (int)portnr, IntPtr.Zero, 0);
+            // set file pointer to the approriate port; a failed open keeps its own last error
+            if (m_iptrDigitalIOFileHandle != INVALID_HANDLE_VALUE)
+                Globals.SystemEnvironment.IOSetFilePointer(m_iptrDigitalIOFileHandle, (int)portnr, IntPtr.Zero, 0);
 
             // Test for success...
             if ((IntPtr)DigitalIOFileHandle == INVALID_HANDLE_VALUE)

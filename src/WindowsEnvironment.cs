@@ -43,7 +43,7 @@ namespace Briberen
         [DllImport("user32.dll")]
         private static extern void mouse_event(UInt32 dwFlags, UInt32 dx, UInt32 dy, UInt32 cButtons, UInt32 dwExtraInfo);
         [DllImport("user32.dll")]
-        private static extern long LoadKeyboardLayout(string pwszKLID, UInt32 Flags);
+        private static extern IntPtr LoadKeyboardLayout(string pwszKLID, UInt32 Flags);
         #endregion
 
         const byte VK_RETURN = 0x0D;
@@ -56,7 +56,7 @@ namespace Briberen
 
         public override long LoadKeyboard(string pwszKLID, uint flags)
         {
-            return LoadKeyboardLayout(pwszKLID, flags) ;
+            return LoadKeyboardLayout(pwszKLID, flags).ToInt64();
         }
 
         //Abstract Function

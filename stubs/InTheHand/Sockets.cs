@@ -73,7 +73,7 @@ namespace InTheHand.Net.Sockets
     /// <summary>
     /// RFCOMM over the radio: a connection is TCP to the port where the device's stand-in listens.
     /// </summary>
-    public class BluetoothClient
+    public class BluetoothClient : IDisposable
     {
         private TcpClient _Tcp = null;
 
@@ -138,6 +138,11 @@ namespace InTheHand.Net.Sockets
                 _Tcp.Close();
                 _Tcp = null;
             }
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
     }
 }

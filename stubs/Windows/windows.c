@@ -282,6 +282,11 @@ void *GetDC(void *hwnd)
     return (void *)1;
 }
 
+int32_t ReleaseDC(void *hwnd, void *hdc)
+{
+    return hdc == (void *)1;
+}
+
 /* 0x1805 with ContrastSet writes the 16-bit register value (bytes 4 and 5) to "display". */
 int32_t ExtEscape(void *hdc, int32_t escape, int32_t cbInput, const uint8_t *in, int32_t cbOutput, void *out)
 {
@@ -404,13 +409,13 @@ int32_t SendMessage(void *hwnd, int32_t msg, BOOL wParam, int32_t lParam)
     return 0;
 }
 
-int64_t LoadKeyboardLayout(const char *klid, uint32_t flags)
+intptr_t LoadKeyboardLayout(const char *klid, uint32_t flags)
 {
     char *end;
     if (!klid || !*klid)
         return 0;
     unsigned long id = strtoul(klid, &end, 16);
-    return *end ? 0 : (int64_t)id;
+    return *end ? 0 : (intptr_t)id;
 }
 
 void *LoadLibrary(const char *name)

@@ -21,12 +21,13 @@ namespace Briberen.Tests
             List<BluetoothSocket> sockets = null;
             string log = Device.Log(() => sockets = new CeEnvironment().SearchBluetoothDevices());
 
-            Assert.Equal(3, sockets.Count);
+            Assert.Equal(4, sockets.Count);
             Assert.IsType<AslPrinter>(sockets[0]);
             HIDSocket keyboard = Assert.IsType<HIDSocket>(sockets[1]);
             Assert.Equal("00A0960C0002", keyboard.Address);
             Assert.Equal(new byte[] { 0x35, 0x0A, 0x0C, 0x35, 0x0A, 0x09, 0x01 }, keyboard.Record);
-            InTheHandSocket phone = Assert.IsType<InTheHandSocket>(sockets[2]);
+            Assert.Null(Assert.IsType<HIDSocket>(sockets[2]).Record);
+            InTheHandSocket phone = Assert.IsType<InTheHandSocket>(sockets[3]);
             Assert.False(phone.Compatible);
             Assert.Equal("Phone", phone.Name);
             Assert.Contains("IndexOutOfRangeException", log);

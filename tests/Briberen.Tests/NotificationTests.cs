@@ -12,23 +12,27 @@ namespace Briberen.Tests
         public void PlugAndUnplugAreReportedUntilStopped()
         {
             Device.Reset();
-            Device.Write("devices", "COM2:");
+            Device.Write("devices", "COM2:", "KBD1:");
             Globals.SimulateCe = false;
             BlockingCollection<string> events = new BlockingCollection<string>();
             DeviceNotificationsThread.Com2StateChanged += state => events.Add("COM2: " + state);
             DeviceNotificationsThread.SDCardStateChanged += state => events.Add("SDCard " + state);
             DeviceNotificationsThread.MemStick1StateChanged += state => events.Add("DSK1: " + state);
+            DeviceNotificationsThread.KeyBoardStatechanged += state => events.Add("keyboard " + state);
+            DeviceNotificationsThread.MouseStateChanged += state => events.Add("mouse " + state);
             string e;
 
             DeviceNotificationsThread.StartThread();
             Assert.True(events.TryTake(out e, 0));
             Assert.Equal("COM2: True", e);
+            Assert.True(events.TryTake(out e, 0));
+            Assert.Equal("keyboard True", e);
 
-            Device.Write("devices", "COM2:", "SDCard");
+            Device.Write("devices", "COM2:", "KBD1:", "SDCard");
             Assert.True(events.TryTake(out e, 3000));
             Assert.Equal("SDCard True", e);
 
-            Device.Write("devices", "SDCard");
+            Device.Write("devices", "KBD1:", "SDCard");
             Assert.True(events.TryTake(out e, 3000));
             Assert.Equal("COM2: False", e);
 
