@@ -178,8 +178,7 @@ namespace Briberen.Bluetooth
 				BluetoothSecurity.SetPin(base.BluetoothDeviceInfo.DeviceAddress, Pin);
 				PORTEMUPortParams portParams = default(PORTEMUPortParams);
 				portParams.device = base.BluetoothDeviceInfo.DeviceAddress.ToInt64();
-				// 254 is RFCOMM_CHANNEL_MULTIPLE, as defined in this class.
-				portParams.channel = 254;
+				portParams.channel = RFCOMM_CHANNEL_MULTIPLE;
 				// The index is parsed from a single character, so only one-digit port numbers
 				// work. "COM7" gives prefix "COM" and index 7.
 				string portName = "COM7";
@@ -481,7 +480,7 @@ namespace Briberen.Bluetooth
 			byte[] array = new byte[0];
 			for (int i = 0; i < 5; i++)
 			{
-				array = GetConfig(3);
+				array = GetConfig(ASL_FW);
 				if (array.Length == 2)
 				{
 					break;
@@ -509,7 +508,7 @@ namespace Briberen.Bluetooth
 			string result = null;
 			int num = 0;
 			byte[] array = new byte[0];
-			array = GetConfig(6);
+			array = GetConfig(ASL_Serial);
 			if (array.Length >= 3)
 			{
 				string text = new string('x', 10);
@@ -534,7 +533,7 @@ namespace Briberen.Bluetooth
 		{
 			int?[] array = null;
 			byte[] array2 = new byte[0];
-			array2 = GetConfig(9);
+			array2 = GetConfig(ASL_INTERNAL);
 			if (array2.Length > 2)
 			{
 				array = new int?[3];
@@ -566,7 +565,7 @@ namespace Briberen.Bluetooth
 					};
 					SerialPort.DataReceived += action.Invoke;
 					WaitForSendSlot();
-					byte[] command = { 27, 88, 9, (byte)intConfig };
+					byte[] command = { 27, 88, ASL_INTERNAL, (byte)intConfig };
 					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
@@ -591,7 +590,7 @@ namespace Briberen.Bluetooth
 		{
 			int? result = null;
 			byte[] array = new byte[0];
-			array = GetConfig(23);
+			array = GetConfig(ASL_AUX);
 			if (array.Length >= 1)
 			{
 				result = 0;
@@ -621,7 +620,7 @@ namespace Briberen.Bluetooth
 					};
 					SerialPort.DataReceived += action.Invoke;
 					WaitForSendSlot();
-					byte[] command = { 27, 88, 23, aux };
+					byte[] command = { 27, 88, ASL_AUX, aux };
 					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
@@ -802,7 +801,7 @@ namespace Briberen.Bluetooth
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
-					Write("\u001bX" + Convert.ToChar(77));
+					Write("\u001bX" + Convert.ToChar(ASL_LABEL_Next_AFTER_PRIN));
 					if (mre.WaitOne(5000))
 					{
 						buffer = Buffer.Last();
@@ -844,10 +843,10 @@ namespace Briberen.Bluetooth
 			int?[] array = null;
 			array = new int?[5];
 			byte[] array2 = new byte[0];
-			array2 = GetConfig(71, 1);
+			array2 = GetConfig(ASL_LABEL_PRINT_OFFSET, 1);
 			array[0] = (array2.Length > 0) ? (int?)Convert.ToInt16(array2[0]) : null;
 			Thread.Sleep(10);
-			array2 = GetConfig(72, 2);
+			array2 = GetConfig(ASL_LABEL_LABEL_OFFSET, 2);
 			if (array2.Length == 2)
 			{
 				array[1] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
@@ -856,7 +855,7 @@ namespace Briberen.Bluetooth
 			{
 				array[1] = Convert.ToInt16(array2[0]);
 			}
-			array2 = GetConfig(73, 2);
+			array2 = GetConfig(ASL_LABEL_LABEL_LENGTH, 2);
 			if (array2.Length == 2)
 			{
 				array[2] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
@@ -865,7 +864,7 @@ namespace Briberen.Bluetooth
 			{
 				array[2] = Convert.ToInt16(array2[0]);
 			}
-			array2 = GetConfig(74, 2);
+			array2 = GetConfig(ASL_LABEL_PERFO_OFFSET, 2);
 			if (array2.Length == 2)
 			{
 				array[3] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
@@ -874,7 +873,7 @@ namespace Briberen.Bluetooth
 			{
 				array[3] = Convert.ToInt16(array2[0]);
 			}
-			array2 = GetConfig(75, 1);
+			array2 = GetConfig(ASL_LABEL_BLACKMARK_LEN, 1);
 			array[4] = (array2.Length > 0) ? (int?)Convert.ToInt16(array2[0]) : null;
 			return array;
 		}
@@ -917,7 +916,7 @@ namespace Briberen.Bluetooth
 					};
 					SerialPort.DataReceived += action.Invoke;
 					WaitForSendSlot();
-					byte[] command = new byte[] { 27, 88, 76 }.Concat(array.Select(c => (byte)c)).ToArray();
+					byte[] command = new byte[] { 27, 88, ASL_LABEL_CONF }.Concat(array.Select(c => (byte)c)).ToArray();
 					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
