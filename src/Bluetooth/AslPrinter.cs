@@ -175,28 +175,26 @@ namespace Briberen.Bluetooth
 			}
 			lock (this)
 			{
-				BluetoothSecurity.SetPin(base.BluetoothDeviceInfo.DeviceAddress, Pin);
+				// The RFCOMM PIN must be set before the port is registered, so the printer can
+				// pair on the first connect.
+				BluetoothSecurity.SetPin(BluetoothDeviceInfo.DeviceAddress, Pin);
 				PORTEMUPortParams portParams = default(PORTEMUPortParams);
-				portParams.device = base.BluetoothDeviceInfo.DeviceAddress.ToInt64();
+				portParams.device = BluetoothDeviceInfo.DeviceAddress.ToInt64();
 				portParams.channel = RFCOMM_CHANNEL_MULTIPLE;
 				// The index is parsed from a single character, so only one-digit port numbers
 				// work. "COM7" gives prefix "COM" and index 7.
 				string portName = "COM7";
 				string portPrefix = portName.Substring(0, 3);
-				// The RFCOMM PIN must be set before the port is registered, so the printer can
-				// pair on the first connect.
 				int portIndex = int.Parse(portName[3].ToString());
 				// Only one printer can own the emulated port at a time, so whatever instance holds
 				// it is closed first.
-				AslPrinter instance = Instance;
-				if (instance != null)
+				if (Instance != null)
 				{
-					instance.Close();
+					Instance.Close();
 				}
-				SerialPort serialPort = SerialPort;
-				if (serialPort != null)
+				if (SerialPort != null)
 				{
-					serialPort.Close();
+					SerialPort.Close();
 					SerialPort = null;
 					if (Handle != IntPtr.Zero)
 					{
@@ -358,11 +356,10 @@ namespace Briberen.Bluetooth
 			{
 				return;
 			}
-			byte[] array = new byte[serialPort.BytesToRead];
-			serialPort.Read(array, 0, array.Length);
-			Buffer.Add(array);
-			byte[] array2 = array;
-			foreach (byte b in array2)
+			byte[] chunk = new byte[serialPort.BytesToRead];
+			serialPort.Read(chunk, 0, chunk.Length);
+			Buffer.Add(chunk);
+			foreach (byte b in chunk)
 			{
 				if (b == 17)
 				{
@@ -399,8 +396,7 @@ namespace Briberen.Bluetooth
 		{
 			if (Instance == this)
 			{
-				SerialPort serialPort = SerialPort;
-				serialPort.Close();
+				SerialPort.Close();
 				SerialPort = null;
 				// This pause lets the port close fully before the registration is removed.
 				Thread.Sleep(3000);
@@ -443,9 +439,9 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
@@ -477,23 +473,23 @@ namespace Briberen.Bluetooth
 		public float? GetFWVersion()
 		{
 			float? result = null;
-			byte[] array = new byte[0];
+			byte[] answer = new byte[0];
 			for (int i = 0; i < 5; i++)
 			{
-				array = GetConfig(ASL_FW);
-				if (array.Length == 2)
+				answer = GetConfig(ASL_FW);
+				if (answer.Length == 2)
 				{
 					break;
 				}
 				Thread.Sleep(100);
 			}
-			if (array.Length >= 2)
+			if (answer.Length >= 2)
 			{
-				float num = 0f;
+				float fraction = 0f;
 				result = 0f;
-				result = (float)array[0];
-				num = array[1] / 1000f;
-				result += num;
+				result = answer[0];
+				fraction = answer[1] / 1000f;
+				result += fraction;
 			}
 			return result;
 		}
@@ -506,18 +502,17 @@ namespace Briberen.Bluetooth
 		public string GetSerial()
 		{
 			string result = null;
-			int num = 0;
-			byte[] array = new byte[0];
-			array = GetConfig(ASL_Serial);
-			if (array.Length >= 3)
+			int index = 0;
+			byte[] answer = GetConfig(ASL_Serial);
+			if (answer.Length >= 3)
 			{
 				string text = new string('x', 10);
-				num = 0;
-				while (num < array.Length - 2)
+				index = 0;
+				while (index < answer.Length - 2)
 				{
-					char c = Convert.ToChar(array[num]);
-					text = text.Insert(num, c.ToString());
-					num++;
+					char c = Convert.ToChar(answer[index]);
+					text = text.Insert(index, c.ToString());
+					index++;
 				}
 				result = text.Replace("xx", "");
 				result = result.Replace(" ", "");
@@ -531,17 +526,16 @@ namespace Briberen.Bluetooth
 		/// </summary>
 		public int?[] GetInternalConfiguration()
 		{
-			int?[] array = null;
-			byte[] array2 = new byte[0];
-			array2 = GetConfig(ASL_INTERNAL);
-			if (array2.Length > 2)
+			int?[] configuration = null;
+			byte[] answer = GetConfig(ASL_INTERNAL);
+			if (answer.Length > 2)
 			{
-				array = new int?[3];
-				array[0] = Convert.ToInt16(array2[0]);
-				array[1] = Convert.ToInt16(array2[1]);
-				array[2] = Convert.ToInt16(array2[2]);
+				configuration = new int?[3];
+				configuration[0] = answer[0];
+				configuration[1] = answer[1];
+				configuration[2] = answer[2];
 			}
-			return array;
+			return configuration;
 		}
 
 		public int? SetInternalConfiguration(int intConfig)
@@ -558,9 +552,9 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
@@ -576,7 +570,7 @@ namespace Briberen.Bluetooth
 				if (buffer != null)
 				{
 					// A timeout yields 0, not null.
-					result = ((buffer.Length > 0) ? ((byte?)buffer[0]) : ((byte?)0));
+					result = (buffer.Length > 0) ? buffer[0] : 0;
 				}
 				Thread.Sleep(100);
 				return result;
@@ -589,12 +583,11 @@ namespace Briberen.Bluetooth
 		public int? GetAuxConfiguration()
 		{
 			int? result = null;
-			byte[] array = new byte[0];
-			array = GetConfig(ASL_AUX);
-			if (array.Length >= 1)
+			byte[] answer = GetConfig(ASL_AUX);
+			if (answer.Length >= 1)
 			{
 				result = 0;
-				result = (result | array[array.Length - 1]);
+				result = (result | answer[answer.Length - 1]);
 			}
 			return result;
 		}
@@ -613,9 +606,9 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
@@ -628,7 +621,7 @@ namespace Briberen.Bluetooth
 					}
 					SerialPort.DataReceived -= action.Invoke;
 				}
-				result = ((buffer.Length <= 0) ? ((byte?)0) : ((byte?)buffer[0]));
+				result = (buffer.Length <= 0) ? 0 : buffer[0];
 				Thread.Sleep(100);
 				return result;
 			}
@@ -651,9 +644,9 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
@@ -687,20 +680,20 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
-					int num = 0;
+					int highByte = 0;
 					while (period >= 256)
 					{
 						period -= 256;
-						num++;
+						highByte++;
 					}
 					WaitForSendSlot();
-					byte[] command = { 27, 88, 11, (byte)period, (byte)num };
+					byte[] command = { 27, 88, 11, (byte)period, (byte)highByte };
 					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
@@ -708,7 +701,7 @@ namespace Briberen.Bluetooth
 					}
 					SerialPort.DataReceived -= action.Invoke;
 				}
-				result = ((buffer.Length <= 0) ? ((byte?)0) : ((byte?)buffer[0]));
+				result = (buffer.Length <= 0) ? 0 : buffer[0];
 				Thread.Sleep(100);
 				return result;
 			}
@@ -731,9 +724,9 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
@@ -744,7 +737,7 @@ namespace Briberen.Bluetooth
 					}
 					SerialPort.DataReceived -= action.Invoke;
 				}
-				result = ((buffer.Length <= 0) ? ((byte?)0) : ((byte?)buffer[0]));
+				result = (buffer.Length <= 0) ? 0 : buffer[0];
 				Thread.Sleep(100);
 				return result;
 			}
@@ -763,9 +756,9 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
@@ -795,9 +788,9 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
@@ -808,7 +801,7 @@ namespace Briberen.Bluetooth
 					}
 					SerialPort.DataReceived -= action.Invoke;
 				}
-				result = ((buffer.Length <= 0) ? ((byte?)0) : ((byte?)buffer[0]));
+				result = (buffer.Length <= 0) ? 0 : buffer[0];
 				Thread.Sleep(100);
 				return result;
 			}
@@ -820,18 +813,18 @@ namespace Briberen.Bluetooth
 		/// </summary>
 		private byte[] GetConfig(int type, int length)
 		{
-			byte[] array = new byte[0];
+			byte[] answer = new byte[0];
 			for (int i = 0; i < 5; i++)
 			{
-				array = GetConfig(type);
-				if (length != array.Length)
+				answer = GetConfig(type);
+				if (length != answer.Length)
 				{
 					Thread.Sleep(100);
 					continue;
 				}
-				return array;
+				return answer;
 			}
-			return array;
+			return answer;
 		}
 
 		/// <summary>
@@ -840,42 +833,40 @@ namespace Briberen.Bluetooth
 		/// </summary>
 		public int?[] GetLabelConfig()
 		{
-			int?[] array = null;
-			array = new int?[5];
-			byte[] array2 = new byte[0];
-			array2 = GetConfig(ASL_LABEL_PRINT_OFFSET, 1);
-			array[0] = (array2.Length > 0) ? (int?)Convert.ToInt16(array2[0]) : null;
+			int?[] labelConfig = new int?[5];
+			byte[] answer = GetConfig(ASL_LABEL_PRINT_OFFSET, 1);
+			labelConfig[0] = (answer.Length > 0) ? answer[0] : null;
 			Thread.Sleep(10);
-			array2 = GetConfig(ASL_LABEL_LABEL_OFFSET, 2);
-			if (array2.Length == 2)
+			answer = GetConfig(ASL_LABEL_LABEL_OFFSET, 2);
+			if (answer.Length == 2)
 			{
-				array[1] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
+				labelConfig[1] = answer[0] + answer[1] * 256;
 			}
-			else if (array2.Length > 0)
+			else if (answer.Length > 0)
 			{
-				array[1] = Convert.ToInt16(array2[0]);
+				labelConfig[1] = answer[0];
 			}
-			array2 = GetConfig(ASL_LABEL_LABEL_LENGTH, 2);
-			if (array2.Length == 2)
+			answer = GetConfig(ASL_LABEL_LABEL_LENGTH, 2);
+			if (answer.Length == 2)
 			{
-				array[2] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
+				labelConfig[2] = answer[0] + answer[1] * 256;
 			}
-			else if (array2.Length > 0)
+			else if (answer.Length > 0)
 			{
-				array[2] = Convert.ToInt16(array2[0]);
+				labelConfig[2] = answer[0];
 			}
-			array2 = GetConfig(ASL_LABEL_PERFO_OFFSET, 2);
-			if (array2.Length == 2)
+			answer = GetConfig(ASL_LABEL_PERFO_OFFSET, 2);
+			if (answer.Length == 2)
 			{
-				array[3] = Convert.ToInt16(array2[0]) + Convert.ToInt16(array2[1]) * 256;
+				labelConfig[3] = answer[0] + answer[1] * 256;
 			}
-			else if (array2.Length > 0)
+			else if (answer.Length > 0)
 			{
-				array[3] = Convert.ToInt16(array2[0]);
+				labelConfig[3] = answer[0];
 			}
-			array2 = GetConfig(ASL_LABEL_BLACKMARK_LEN, 1);
-			array[4] = (array2.Length > 0) ? (int?)Convert.ToInt16(array2[0]) : null;
-			return array;
+			answer = GetConfig(ASL_LABEL_BLACKMARK_LEN, 1);
+			labelConfig[4] = (answer.Length > 0) ? answer[0] : null;
+			return labelConfig;
 		}
 
 		/// <summary>
@@ -888,19 +879,19 @@ namespace Briberen.Bluetooth
 			{
 				int? result = null;
 				byte[] buffer = new byte[1];
-				char[] array = new char[8];
-				int num = 0;
-				array[0] = Convert.ToChar(printOffset);
-				num = labelOffset / 256;
-				array[1] = Convert.ToChar(labelOffset - num * 256);
-				array[2] = Convert.ToChar(num);
-				num = labelLength / 256;
-				array[3] = Convert.ToChar(labelLength - num * 256);
-				array[4] = Convert.ToChar(num);
-				num = perforationsOffset / 256;
-				array[5] = Convert.ToChar(perforationsOffset - num * 256);
-				array[6] = Convert.ToChar(num);
-				array[7] = Convert.ToChar(blackMarkLength);
+				char[] values = new char[8];
+				int highByte = 0;
+				values[0] = Convert.ToChar(printOffset);
+				highByte = labelOffset / 256;
+				values[1] = Convert.ToChar(labelOffset - highByte * 256);
+				values[2] = Convert.ToChar(highByte);
+				highByte = labelLength / 256;
+				values[3] = Convert.ToChar(labelLength - highByte * 256);
+				values[4] = Convert.ToChar(highByte);
+				highByte = perforationsOffset / 256;
+				values[5] = Convert.ToChar(perforationsOffset - highByte * 256);
+				values[6] = Convert.ToChar(highByte);
+				values[7] = Convert.ToChar(blackMarkLength);
 				using (ManualResetEvent mre = new ManualResetEvent(initialState: false))
 				{
 					Action<object, SerialDataReceivedEventArgs> action = delegate
@@ -909,14 +900,14 @@ namespace Briberen.Bluetooth
 						{
 							mre.Set();
 						}
-						catch (Exception e2)
+						catch (Exception ex)
 						{
-							Globals.Logger.LogException(e2);
+							Globals.Logger.LogException(ex);
 						}
 					};
 					SerialPort.DataReceived += action.Invoke;
 					WaitForSendSlot();
-					byte[] command = new byte[] { 27, 88, ASL_LABEL_CONF }.Concat(array.Select(c => (byte)c)).ToArray();
+					byte[] command = new byte[] { 27, 88, ASL_LABEL_CONF }.Concat(values.Select(c => (byte)c)).ToArray();
 					Send(command, 0, command.Length);
 					if (mre.WaitOne(5000))
 					{
@@ -926,7 +917,7 @@ namespace Briberen.Bluetooth
 				}
 				if (buffer != null)
 				{
-					result = ((buffer.Length > 0) ? ((int?)Convert.ToInt16(buffer[0])) : ((int?)0));
+					result = (buffer.Length > 0) ? buffer[0] : 0;
 				}
 				Thread.Sleep(100);
 				return result;
@@ -942,44 +933,44 @@ namespace Briberen.Bluetooth
 		/// </summary>
 		public byte[] Sanitize(string text)
 		{
-			byte[] array = new byte[text.Length];
+			byte[] result = new byte[text.Length];
 			for (int i = 0; i < text.Length; i++)
 			{
-				switch ((int)Convert.ToChar(text[i]))
+				switch ((int)text[i])
 				{
 				case 196:
-					array[i] = 142;
+					result[i] = 142;
 					break;
 				case 228:
-					array[i] = 132;
+					result[i] = 132;
 					break;
 				case 214:
-					array[i] = 153;
+					result[i] = 153;
 					break;
 				case 246:
-					array[i] = 148;
+					result[i] = 148;
 					break;
 				case 220:
-					array[i] = 154;
+					result[i] = 154;
 					break;
 				case 252:
-					array[i] = 129;
+					result[i] = 129;
 					break;
 				case 223:
-					array[i] = 225;
+					result[i] = 225;
 					break;
 				case 937:
-					array[i] = 234;
+					result[i] = 234;
 					break;
 				case 176:
-					array[i] = 248;
+					result[i] = 248;
 					break;
 				default:
-					array[i] = (byte)text[i];
+					result[i] = (byte)text[i];
 					break;
 				}
 			}
-			return array;
+			return result;
 		}
 
 		public bool Underlined
@@ -993,13 +984,13 @@ namespace Briberen.Bluetooth
 				// The underline command goes out as raw bytes because Sanitize would change
 				// nothing here, but it still has to respect XOFF.
 				WaitForSendSlot();
-				byte[] array = new byte[3]
+				byte[] command = new byte[3]
 				{
 					27,
 					45,
 					(byte)(value ? 1 : 0)
 				};
-				Send(array, 0, array.Length);
+				Send(command, 0, command.Length);
 				_Underlined = value;
 				// The pause gives the printer time to apply the mode before more text arrives.
 				Thread.Sleep(250);
@@ -1012,12 +1003,12 @@ namespace Briberen.Bluetooth
 		/// </summary>
 		public void WaitForSendSlot()
 		{
-			int num = 0;
+			int polls = 0;
 			while (!ShouldSend)
 			{
 				Thread.Sleep(16);
-				num++;
-				if (num > 100)
+				polls++;
+				if (polls > 100)
 				{
 					throw new Exception("Timeout");
 				}
@@ -1027,8 +1018,8 @@ namespace Briberen.Bluetooth
 		private void Write(string text)
 		{
 			WaitForSendSlot();
-			byte[] array = Sanitize(text);
-			Send(array, 0, array.Length);
+			byte[] buffer = Sanitize(text);
+			Send(buffer, 0, buffer.Length);
 		}
 
 		/// <summary>
@@ -1069,9 +1060,9 @@ namespace Briberen.Bluetooth
 							{
 								mre.Set();
 							}
-							catch (Exception e2)
+							catch (Exception ex)
 							{
-								Globals.Logger.LogException(e2);
+								Globals.Logger.LogException(ex);
 							}
 						};
 						SerialPort.DataReceived += action.Invoke;
