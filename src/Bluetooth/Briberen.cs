@@ -195,7 +195,7 @@ namespace Briberen.Bluetooth
       {
         // A device the system has not remembered has no entry, but its pairing keys may remain.
         BTHID?.Remove();
-        var combinedAddressLowerCase = Address.ToString().ToLower();
+        var combinedAddressLowerCase = Address.ToLower();
         RegistryKey key;
         try
         {
@@ -264,7 +264,7 @@ namespace Briberen.Bluetooth
     {
       get
       {
-        var combinedAddressLowerCase = Address.ToString().ToLower();
+        var combinedAddressLowerCase = Address.ToLower();
         return @""
           + BluetoothHID.HID_REGKEY_DEVICES
           + combinedAddressLowerCase
@@ -287,16 +287,16 @@ namespace Briberen.Bluetooth
         // X12 pads the address to 12 hex digits. For example, 0x1A2B gives "000000001a2b".
         var combinedAddressLowerCase = BTHID.Address.ToString("X12").ToLower();
         var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(HID_REGKEY_DEVICES + combinedAddressLowerCase);
-        var key2 = key.CreateSubKey("Services");
-        var key3 = key2.CreateSubKey(InTheHand.Net.Bluetooth.BluetoothService.HumanInterfaceDevice.ToString());
-        var key4 = key3.CreateSubKey("Status");
-        key4.Flush();
-        key3.Flush();
-        key2.Flush();
+        var servicesKey = key.CreateSubKey("Services");
+        var hidServiceKey = servicesKey.CreateSubKey(InTheHand.Net.Bluetooth.BluetoothService.HumanInterfaceDevice.ToString());
+        var statusKey = hidServiceKey.CreateSubKey("Status");
+        statusKey.Flush();
+        hidServiceKey.Flush();
+        servicesKey.Flush();
         key.Flush();
-        key4.Close();
-        key3.Close();
-        key2.Close();
+        statusKey.Close();
+        hidServiceKey.Close();
+        servicesKey.Close();
         key.Close();
         RegHelper.Save();
       }
@@ -321,7 +321,6 @@ namespace Briberen.Bluetooth
         {
           if (BTHID != null && BTHID.Handle != null)
           {
-            var combinedAddressLowerCase = BTHID.Address.ToString("X12").ToLower();
             var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(DeviceRegKey);
             if (key != null)
             {
@@ -447,8 +446,6 @@ namespace Briberen.Bluetooth
         lock (this)
         {
           String pin = "";
-          var authenticated = BluetoothDeviceInfo.Authenticated.GetHashCode();
-          BluetoothAddress pinRequest = BluetoothSecurity.GetPinRequest();
 
           BluetoothSecurity.PairRequest(BluetoothDeviceInfo.DeviceAddress, pin);
           PORTEMUPortParams pcp = new PORTEMUPortParams();
@@ -469,19 +466,19 @@ namespace Briberen.Bluetooth
           {
             SerialPort.Close();
             SerialPort = null;
-            if (Handle != (IntPtr)0)
+            if (Handle != IntPtr.Zero)
             {
               DeregisterBluetoothCOMPort(Handle);
-              Handle = (IntPtr)0;
+              Handle = IntPtr.Zero;
             }
           }
           // Gives the system time to release the port before a new registration.
           System.Threading.Thread.Sleep(3000);
 
-          if (Handle != (IntPtr)0)
+          if (Handle != IntPtr.Zero)
           {
             DeregisterBluetoothCOMPort(Handle);
-            Handle = (IntPtr)0;
+            Handle = IntPtr.Zero;
             Globals.SetSetting("PC-Handle", null);
           }
           else {
@@ -515,9 +512,9 @@ namespace Briberen.Bluetooth
           // Starts in the resume state, so a pause left over from a previous link cannot block the
           // first write.
           ShouldSend = true;
-          Handle = RegisterBluetoothCOMPort(@prefix, suffix, ref pcp);
+          Handle = RegisterBluetoothCOMPort(prefix, suffix, ref pcp);
 
-          if (Handle == (IntPtr)0)
+          if (Handle == IntPtr.Zero)
           {
             throw new Exception("Register failed");
           }
@@ -592,7 +589,7 @@ namespace Briberen.Bluetooth
         System.Threading.Thread.Sleep(3000);
 
         DeregisterBluetoothCOMPort(Handle);
-        Handle = (IntPtr)0;
+        Handle = IntPtr.Zero;
         Instance = null;
       }
     }
@@ -631,7 +628,7 @@ namespace Briberen.Bluetooth
       byte[] result = new byte[text.Length];
       for (int i = 0; i < text.Length; i++)
       {
-        int code = Convert.ToChar(text[i]);
+        int code = text[i];
         switch (code)
         {
           case 196:

@@ -60,7 +60,7 @@ namespace InTheHand.Net.Bluetooth
     public static class BluetoothSecurity
     {
         private static readonly Dictionary<ulong, string> Pins = new Dictionary<ulong, string>();
-        internal static readonly HashSet<ulong> Paired = new HashSet<ulong>();
+        private static readonly HashSet<ulong> Paired = new HashSet<ulong>();
 
         public static bool SetPin(BluetoothAddress device, string pin)
         {
@@ -78,14 +78,6 @@ namespace InTheHand.Net.Bluetooth
                 Paired.Add(device.ToUInt64());
             }
             return true;
-        }
-
-        /// <summary>
-        /// The address of a device asking for a PIN; none ever asks.
-        /// </summary>
-        public static BluetoothAddress GetPinRequest()
-        {
-            return null;
         }
     }
 }

@@ -46,17 +46,6 @@ namespace InTheHand.Net.Sockets
 
         public ClassOfDevice ClassOfDevice { get; private set; }
 
-        public bool Authenticated
-        {
-            get
-            {
-                lock (BluetoothSecurity.Paired)
-                {
-                    return BluetoothSecurity.Paired.Contains(DeviceAddress.ToUInt64());
-                }
-            }
-        }
-
         /// <summary>
         /// The device's HID record for the HID service, else none.
         /// </summary>
