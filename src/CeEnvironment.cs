@@ -242,7 +242,7 @@ namespace Briberen
                 // Maps 0..100 onto 5..90 percent, then inverts it onto the 0..4095 range, so
                 // higher brightness gives a lower register value. For 0, 5% gives 4095 * 0.95 =
                 // 3890; for 100, 90% gives 4095 * 0.10 = 409 after truncation.
-                float contrastPercent = ((float)_brightness * 0.85F) + 5.0F;
+                float contrastPercent = (_brightness * 0.85F) + 5.0F;
                 contrastPercent = 4095.0F * (1.0F - contrastPercent / 100.0F);
 
                 contrast = (short)contrastPercent;
@@ -251,8 +251,8 @@ namespace Briberen
 
                 // Eight-byte escape buffer: command byte first, then the 16-bit contrast
                 // little-endian at offsets 4 and 5. For 3890 (0x0F32) those bytes are 0x32, 0x0F.
-                byte[] lpInput = { (byte)ContrastCommand.ContrastSet, (byte)0x00, (byte)0x00, (byte)0x00, (byte)(contrast & 0xFF), 
-                                   (byte)((contrast >> 8) & 0xFF), (byte)0x00, (byte)0x00 };
+                byte[] lpInput = { (byte)ContrastCommand.ContrastSet, 0x00, 0x00, 0x00, (byte)(contrast & 0xFF), 
+                                   (byte)((contrast >> 8) & 0xFF), 0x00, 0x00 };
 
                 // GetDC with a zero handle targets the whole screen; the return value of ExtEscape
                 // is not checked.
@@ -307,7 +307,7 @@ namespace Briberen
                         btSocket.Record[1] = recBytes[1];                   // recBytes does not have number of bytes embedded, record[] will have.
                         // Convert.ToByte throws OverflowException when recBytes[2] + 3 exceeds
                         // 255, which also ends in the catch with the device listed without one.
-                        btSocket.Record[2] = Convert.ToByte(Convert.ToInt32(recBytes[2]) + 3);  // embed number of bytes, pad 3    
+                        btSocket.Record[2] = Convert.ToByte(recBytes[2] + 3);  // embed number of bytes, pad 3    
                         Buffer.BlockCopy(recBytes, 0, btSocket.Record, 3, recBytes.Length);
 
                         Debug.WriteLine("Got Record");
@@ -324,7 +324,7 @@ namespace Briberen
                 }
                 else
                 {
-                    // Other devices, due 3) could be: PhoneModem, Phone, Computer, Printer
+                    // Other devices could be: PhoneModem, Phone, Computer, Printer
                     bool fOtherDevicesOK = false;
                     if (fOtherDevicesOK)
                     {

@@ -162,13 +162,13 @@ namespace Briberen
             // constructor, and a failed create may give zero or -1. Both are rejected, so
             // StartThread then does nothing.
             if ((m_iptrDeviceNotificationsMessageQueue != IntPtr.Zero) &&
-                (m_iptrDeviceNotificationsMessageQueue != new IntPtr( -1 )))
+                (m_iptrDeviceNotificationsMessageQueue != DigitalIO.INVALID_HANDLE_VALUE))
             {
                 // Request the driver manager start enumerating devices matching this class type
                 m_iptrRequestDeviceNotificationsHandle = RequestDeviceNotifications( devClass, m_iptrDeviceNotificationsMessageQueue, true );
 
                 if ((m_iptrRequestDeviceNotificationsHandle != IntPtr.Zero) &&
-                    (m_iptrRequestDeviceNotificationsHandle != new IntPtr( -1 )))
+                    (m_iptrRequestDeviceNotificationsHandle != DigitalIO.INVALID_HANDLE_VALUE))
                 {
                     // With fAll set, records for devices already present are queued, so they are
                     // drained here and their events are raised on the caller's thread. Later

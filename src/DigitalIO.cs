@@ -234,7 +234,7 @@ namespace Briberen
                 Globals.SystemEnvironment.IOSetFilePointer(m_iptrDigitalIOFileHandle, (int)portnr, IntPtr.Zero, 0);
 
             // Test for success...
-            if ((IntPtr)DigitalIOFileHandle == INVALID_HANDLE_VALUE)
+            if (DigitalIOFileHandle == INVALID_HANDLE_VALUE)
             {
                 // On failure the field is set to zero before the logged exception, so CloseFile
                 // and Dispose later skip the invalid handle.
